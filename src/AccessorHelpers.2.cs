@@ -23,13 +23,13 @@ public partial class AccessorHelpers
         private const int CompareLess = 64;
 
         /// <summary>
-        /// boxedValue serves ToBoolean and Unwrap, can is what GetValueType reports, and innerValue
-        /// receives the numeric conversions.
+        /// boxedValue serves ToBoolean and Unwrap, valueType is what GetValueType reports, and
+        /// innerValue receives the numeric conversions.
         /// </summary>
         public PointerAccessor(object value, Type type)
         {
             boxedValue = value;
-            can = type;
+            valueType = type;
             innerValue = FromPointer(value);
         }
 
@@ -195,7 +195,7 @@ public partial class AccessorHelpers
         /// </summary>
         public override StackValue Unwrap()
         {
-            return new PointerAccessor(boxedValue, can);
+            return new PointerAccessor(boxedValue, valueType);
         }
 
         /// <summary>
@@ -259,7 +259,7 @@ public partial class AccessorHelpers
 
         public override Type GetValueType()
         {
-            return can;
+            return valueType;
         }
     }
 
@@ -315,6 +315,11 @@ public partial class AccessorHelpers
             {
                 throw new ArgumentException();
             }
+            sourceValue = value;
+        }
+
+        public HandleValue(object value)
+        {
             sourceValue = value;
         }
     }
@@ -409,6 +414,11 @@ public partial class AccessorHelpers
         public override object GetValue()
         {
             return innerAccessor.GetValue();
+        }
+
+        public ForwardingAccessor(StackValue inner)
+        {
+            innerAccessor = inner;
         }
     }
 
@@ -523,6 +533,11 @@ public partial class AccessorHelpers
         public override Type GetValueType()
         {
             return inner.GetValueType();
+        }
+
+        public BarrierValue(StackValue inner)
+        {
+            this.inner = inner;
         }
     }
 }

@@ -94,6 +94,12 @@ public partial class AccessorHelpers
         {
             return this.first != null;
         }
+
+        public AccessorChain(StackValue first, StackValue second)
+        {
+            this.first = first;
+            this.second = second;
+        }
     }
 
     private sealed partial class FieldAccessor : MemberValue
@@ -137,6 +143,12 @@ public partial class AccessorHelpers
         public override StackValue Unwrap()
         {
             return new FieldAccessor(this.field, this.source);
+        }
+
+        public FieldAccessor(FieldInfo field, StackValue source)
+        {
+            this.field = field;
+            this.source = source;
         }
     }
 
@@ -267,6 +279,11 @@ public partial class AccessorHelpers
         public override bool ToBoolean()
         {
             return this.method != null;
+        }
+
+        public MethodBaseValue(MethodBase method)
+        {
+            this.method = method;
         }
     }
 
@@ -545,6 +562,12 @@ public partial class AccessorHelpers
         {
             return this.address;
         }
+
+        public UnsignedPointerValue(UIntPtr address)
+        {
+            this.address = address;
+            this.inner = WrapUnsigned(this.address);
+        }
     }
 
     private sealed partial class EnumValue : ValueBase
@@ -629,12 +652,12 @@ public partial class AccessorHelpers
         }
 
         /// <summary>
-        /// Resolves through the integer wrapper, so resolution yields the underlying number rather
-        /// than the enum.
+        /// Goes through the integer wrapper, so the unsigned form is that of the underlying number
+        /// rather than the enum.
         /// </summary>
-        public override StackValue Resolve()
+        public override StackValue ToUnsigned()
         {
-            return this.inner.Resolve();
+            return this.inner.ToUnsigned();
         }
 
         public override uint ToUInt32()
@@ -717,6 +740,12 @@ public partial class AccessorHelpers
         {
             return this.inner.ConvertTo(type, flag);
         }
+
+        public EnumValue(Enum value)
+        {
+            this.enumValue = value;
+            this.inner = WrapEnum(this.enumValue);
+        }
     }
 
     private sealed partial class MemoryValue : MemberValue
@@ -736,6 +765,11 @@ public partial class AccessorHelpers
         public override long ToInt642()
         {
             return Marshal.ReadInt64(this.address);
+        }
+
+        public override object GetValue()
+        {
+            return Marshal.PtrToStructure(this.address, this.valueType);
         }
 
         /// <summary>
@@ -796,6 +830,12 @@ public partial class AccessorHelpers
         public override char ToChar()
         {
             return (char)Marshal.ReadInt16(this.address);
+        }
+
+        public MemoryValue(IntPtr address, Type valueType)
+        {
+            this.address = address;
+            this.valueType = valueType;
         }
     }
 }

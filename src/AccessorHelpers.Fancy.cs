@@ -126,10 +126,10 @@ public partial class AccessorHelpers
             return new DoubleValue(doubleValue);
         }
 
-        public static StackValue Multiply(StackValue left, StackValue right, bool checkOverflow, bool dereference)
+        public static StackValue Multiply(StackValue left, StackValue right, bool checkOverflow, bool isUnsigned)
         {
-            double leftValue = (dereference ? left.Dereference() : left).ToDouble();
-            double rightValue = (dereference ? right.Dereference() : right).ToDouble();
+            double leftValue = (isUnsigned ? left.ToUnsigned() : left).ToDouble();
+            double rightValue = (isUnsigned ? right.ToUnsigned() : right).ToDouble();
             return new DoubleValue(leftValue * rightValue);
         }
 
@@ -153,10 +153,10 @@ public partial class AccessorHelpers
         /// example, 2.0 against 5.0 gives 64. Every comparison with NaN is false, so a NaN on
         /// either side also lands on 64.
         /// </summary>
-        public static StackValue CompareTo(StackValue left, StackValue right, bool dereference)
+        public static StackValue CompareTo(StackValue left, StackValue right, bool isUnsigned)
         {
-            double leftValue = (dereference ? left.Dereference() : left).ToDouble();
-            double rightValue = (dereference ? right.Dereference() : right).ToDouble();
+            double leftValue = (isUnsigned ? left.ToUnsigned() : left).ToDouble();
+            double rightValue = (isUnsigned ? right.ToUnsigned() : right).ToDouble();
             int result;
             if (leftValue == rightValue)
             {
@@ -354,6 +354,11 @@ public partial class AccessorHelpers
         {
             return this.int16Value;
         }
+
+        public Int16Value(short value)
+        {
+            int16Value = value;
+        }
     }
 
     private sealed partial class UInt16Value : StackValue
@@ -418,6 +423,11 @@ public partial class AccessorHelpers
         {
             return (short)this.uint16Value;
         }
+
+        public UInt16Value(ushort value)
+        {
+            uint16Value = value;
+        }
     }
 
     private sealed partial class BooleanValue : StackValue
@@ -463,6 +473,11 @@ public partial class AccessorHelpers
         public override ValueBase AsEnumValue()
         {
             return new Int32Value(this.ToInt322());
+        }
+
+        public BooleanValue(bool value)
+        {
+            booleanValue = value;
         }
     }
 
@@ -529,6 +544,11 @@ public partial class AccessorHelpers
         public override uint ToUInt32()
         {
             return this.charValue;
+        }
+
+        public CharValue(char value)
+        {
+            charValue = value;
         }
     }
 
@@ -651,6 +671,11 @@ public partial class AccessorHelpers
         public override sbyte ToSByte()
         {
             return this.sbyteValue;
+        }
+
+        public SByteValue(sbyte value)
+        {
+            sbyteValue = value;
         }
     }
 
@@ -794,6 +819,11 @@ public partial class AccessorHelpers
         {
             this.uint64Value = Convert.ToUInt64(value);
         }
+
+        public UInt64Value(ulong value)
+        {
+            uint64Value = value;
+        }
     }
 
     private sealed partial class ObjectValue : ValueBase
@@ -857,6 +887,11 @@ public partial class AccessorHelpers
         public override StackValue Unwrap()
         {
             return new ObjectValue(this.objectValue);
+        }
+
+        public ObjectValue(object value)
+        {
+            objectValue = value;
         }
     }
 

@@ -12,6 +12,8 @@ public partial class AccessorHelpers
 {
 	private sealed partial class Int64Value : ValueBase
 	{
+		private long longValue;
+
 		/// <summary>
 		/// Unsigned mode reads both operands as ulong, so -1 counts as 18446744073709551615. That
 		/// makes -1 % 10 equal 5 unsigned but -1 signed. A zero divisor throws
@@ -147,6 +149,69 @@ public partial class AccessorHelpers
 
 		public override char ToChar()
 		{ return (char)longValue; }
+
+		/// <summary>
+		/// With unsigned set, the 64 bits are read as a ulong before the range check, so -1 fits no
+		/// signed target and throws OverflowException. Types not listed, Single among them, throw
+		/// ArgumentException.
+		/// </summary>
+		public override object ConvertTo(Type type, bool unsigned)
+		{
+			if (type == typeof(nint))
+				return new IntPtr(unsigned ? checked((long)(ulong)longValue) : longValue);
+			if (type == typeof(nuint))
+				return new UIntPtr(unsigned ? (ulong)longValue : checked((ulong)longValue));
+			var typeCode = Type.GetTypeCode(type);
+			switch (typeCode)
+			{
+			case TypeCode.SByte:
+				return unsigned ? checked((sbyte)(ulong)longValue) : checked((sbyte)longValue);
+			case TypeCode.Byte:
+				return unsigned ? checked((byte)(ulong)longValue) : checked((byte)longValue);
+			case TypeCode.Int16:
+				return unsigned ? checked((short)(ulong)longValue) : checked((short)longValue);
+			case TypeCode.UInt16:
+				return unsigned ? checked((ushort)(ulong)longValue) : checked((ushort)longValue);
+			case TypeCode.Int32:
+				return unsigned ? checked((int)(ulong)longValue) : checked((int)longValue);
+			case TypeCode.UInt32:
+				return unsigned ? checked((uint)(ulong)longValue) : checked((uint)longValue);
+			case TypeCode.Int64:
+				return unsigned ? checked((long)(ulong)longValue) : longValue;
+			case TypeCode.UInt64:
+				return unsigned ? (ulong)longValue : checked((ulong)longValue);
+			case TypeCode.Double:
+				// With unsigned set, -1 becomes 18446744073709551615 and is rounded to
+				// 1.8446744073709552E19.
+				return unsigned ? (double)(ulong)longValue : (double)longValue;
+			}
+			throw new ArgumentException();
+		}
+
+		public override unsafe void* ToPointer2()
+		{
+			// This goes through ToNativeInt, so in a 32-bit process the high 32 bits are dropped
+			// before the pointer is formed.
+			nint pointer = ToNativeInt();
+			return ((IntPtr)pointer).ToPointer();
+		}
+
+		public override TypeCode GetTypeCode()
+		{
+			return TypeCode.Int64;
+		}
+
+		public override void SetValue(object value)
+		{
+			// Convert rounds fractional input to the nearest even integer, so 2.5 stores 2.
+			longValue = Convert.ToInt64(value);
+		}
+
+		public override float ToSingle()
+		{
+			// Above 2^24 the implicit conversion rounds. For example, 16777217 becomes 16777216.
+			return longValue;
+		}
 
 		public Int64Value(long value)
 		{

@@ -2,50 +2,6 @@ using System;
 public partial class ValueAccessors {
     private sealed partial class Int64Value : ConvertibleAccessor
     {
-        /// <summary>
-        /// With unsigned set, the 64 bits are read as a ulong before the range check, so -1 fits no
-        /// signed target and throws OverflowException. Types not listed, Single among them, throw
-        /// ArgumentException.
-        /// </summary>
-        public override object ConvertTo(Type type, bool unsigned)
-        {
-            if (type == typeof(nint))
-                return new IntPtr(unsigned ? checked((long)(ulong)longValue) : longValue);
-            if (type == typeof(nuint))
-                return new UIntPtr(unsigned ? (ulong)longValue : checked((ulong)longValue));
-            var typeCode = Type.GetTypeCode(type);
-            switch (typeCode)
-            {
-            case TypeCode.SByte:
-                return unsigned ? checked((sbyte)(ulong)longValue) : checked((sbyte)longValue);
-            case TypeCode.Byte:
-                return unsigned ? checked((byte)(ulong)longValue) : checked((byte)longValue);
-            case TypeCode.Int16:
-                return unsigned ? checked((short)(ulong)longValue) : checked((short)longValue);
-            case TypeCode.UInt16:
-                return unsigned ? checked((ushort)(uint)longValue) : checked((ushort)longValue);
-            case TypeCode.Int32:
-                return unsigned ? checked((int)(ulong)longValue) : checked((int)longValue);
-            case TypeCode.UInt32:
-                return unsigned ? checked((uint)(ulong)longValue) : checked((uint)longValue);
-            case TypeCode.Int64:
-                return unsigned ? checked((long)(ulong)longValue) : longValue;
-            case TypeCode.UInt64:
-                return unsigned ? (ulong)longValue : checked((ulong)longValue);
-            case TypeCode.Double:
-                // With unsigned set, -1 becomes 18446744073709551615 and is rounded to
-                // 1.8446744073709552E19.
-                return unsigned ? (double)(ulong)longValue : (double)longValue;
-            }
-            throw new ArgumentException();
-        }
-        public override unsafe void* AsPointer()
-        {
-            // This goes through ToIntPtr, so in a 32-bit process the high 32 bits are dropped
-            // before the pointer is formed.
-            nint pointer = ToIntPtr();
-            return ((IntPtr)pointer).ToPointer();
-        }
         public static Operand AddInt64(Operand left, Operand right, bool checkOverflow, bool unsigned)
         {
             long result;
@@ -157,10 +113,6 @@ public partial class ValueAccessors {
             // This keeps only the low 32 bits, so 0x1_0000_0005 gives 5.
             return (int)longValue;
         }
-        public override TypeCode GetTypeCode()
-        {
-            return TypeCode.Int64;
-        }
         public static Operand CompareInt64(Operand left, Operand right, bool unsigned)
         {
             int result;
@@ -194,16 +146,6 @@ public partial class ValueAccessors {
                 value = truncated;
             }
             return new IntPtr(value);
-        }
-        public override void SetValue(object value)
-        {
-            // Convert rounds fractional input to the nearest even integer, so 2.5 stores 2.
-            longValue = Convert.ToInt64(value);
-        }
-        public override float AsSingle()
-        {
-            // Above 2^24 the implicit conversion rounds. For example, 16777217 becomes 16777216.
-            return longValue;
         }
         public override Operand Resolve()
         {
