@@ -171,7 +171,7 @@ public partial class AccessorHelpers
 			case TypeCode.Int16:
 				return unsigned ? checked((short)(ulong)longValue) : checked((short)longValue);
 			case TypeCode.UInt16:
-				return unsigned ? checked((ushort)(ulong)longValue) : checked((ushort)longValue);
+				return unsigned ? checked((ushort)(uint)longValue) : checked((ushort)longValue);
 			case TypeCode.Int32:
 				return unsigned ? checked((int)(ulong)longValue) : checked((int)longValue);
 			case TypeCode.UInt32:
