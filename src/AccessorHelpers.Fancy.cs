@@ -909,12 +909,12 @@ public partial class AccessorHelpers
         private object boxedValue;
 
         /// <summary>
-        /// Pointer.Unbox requires a boxed Pointer, so any other object stored here raises
-        /// ArgumentException.
+        /// Null is address zero, as in FromPointer. Pointer.Unbox requires a boxed Pointer, so any
+        /// other object stored here raises ArgumentException.
         /// </summary>
         public override unsafe void* ToPointer2()
         {
-            return Pointer.Unbox(this.boxedValue);
+            return this.boxedValue == null ? null : Pointer.Unbox(this.boxedValue);
         }
 
         public override object GetValue()

@@ -192,7 +192,7 @@ public partial class ValueProxy
         }
         public override unsafe void* GetPointer()
         {
-            return System.Reflection.Pointer.Unbox(this.cao);
+            return this.cao == null ? null : System.Reflection.Pointer.Unbox(this.cao);
         }
         /// <summary>
         /// The new instance wraps the same boxed pointer object and type.

@@ -46,9 +46,13 @@ public partial class AccessorHelpers
         }
 
         [Fact]
-        public void NullPointerBoxIsStillTrue()
+        public unsafe void NullPointerBoxIsStillTrue()
         {
             Assert.True(IntPointer(0).ToBoolean());
+            StackValue pointer = IntPointer(0x1000);
+            pointer.SetValue(null);
+            Assert.True(pointer.ToPointer2() == null);
+            Assert.Equal(0L, pointer.ToInt642());
         }
     }
 
