@@ -23,7 +23,7 @@ public partial class AccessorHelpers
         Show("Int64 remainder, unsigned", () => Int64Value.Remainder(left, right, true).ToUInt64());
         Show("Single compare (4 equal, 32 greater, 64 less)", () => SingleValue.Compare(new SingleValue(a), new SingleValue(b), false).GetValue());
         StackValue pointer = new PointerAccessor(Pointer.Box((void*)0x1000, typeof(int*)), typeof(int*));
-        Show("pointer 0x1000 offset by the second", () => "0x" + PointerAccessor.OffsetPointer(pointer, right, false, false).ToInt642().ToString("X"));
+        Show("pointer 0x1000 offset by the second", () => "0x" + PointerAccessor.OffsetPointer(pointer, right, false, false).ToInt64().ToString("X"));
         byte[] bytes = new byte[1];
         Show("byte[] element after storing the first", () => { new ArrayElementAccessor(bytes, 0).SetValue(a); return bytes[0]; });
         return 0;

@@ -112,7 +112,7 @@ public partial class AccessorHelpers
         /// <summary>
         /// Truncates toward zero without the checked keyword, so 2.7 gives 2 and -2.7 gives -2.
         /// </summary>
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return (int)this.doubleValue;
         }
@@ -304,7 +304,7 @@ public partial class AccessorHelpers
             return (byte)this.int16Value;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return this.int16Value;
         }
@@ -324,7 +324,7 @@ public partial class AccessorHelpers
         /// </summary>
         public override ValueBase AsEnumValue()
         {
-            return new Int32Value(ToInt322());
+            return new Int32Value(ToInt32());
         }
 
         public override sbyte ToSByte()
@@ -367,7 +367,7 @@ public partial class AccessorHelpers
 
         public override ValueBase AsEnumValue()
         {
-            return new Int32Value(ToInt322());
+            return new Int32Value(ToInt32());
         }
 
         public override void SetValue(object value)
@@ -406,7 +406,7 @@ public partial class AccessorHelpers
             return uint16Value;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return this.uint16Value;
         }
@@ -452,7 +452,7 @@ public partial class AccessorHelpers
         /// <summary>
         /// Maps true to 1 and false to 0, and AsEnumValue builds its result on this.
         /// </summary>
-        public override int ToInt322()
+        public override int ToInt32()
         {
             if (this.booleanValue)
             {
@@ -472,7 +472,7 @@ public partial class AccessorHelpers
 
         public override ValueBase AsEnumValue()
         {
-            return new Int32Value(this.ToInt322());
+            return new Int32Value(this.ToInt32());
         }
 
         public BooleanValue(bool value)
@@ -485,7 +485,7 @@ public partial class AccessorHelpers
     {
         private char charValue;
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return this.charValue;
         }
@@ -528,7 +528,7 @@ public partial class AccessorHelpers
 
         public override ValueBase AsEnumValue()
         {
-            return new Int32Value(this.ToInt322());
+            return new Int32Value(this.ToInt32());
         }
 
         public override StackValue Unwrap()
@@ -573,10 +573,10 @@ public partial class AccessorHelpers
 
         public override ValueBase AsEnumValue()
         {
-            return new Int32Value(ToInt322());
+            return new Int32Value(ToInt32());
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return this.byteValue;
         }
@@ -643,7 +643,7 @@ public partial class AccessorHelpers
             this.sbyteValue = Convert.ToSByte(value);
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return sbyteValue;
         }
@@ -655,7 +655,7 @@ public partial class AccessorHelpers
 
         public override ValueBase AsEnumValue()
         {
-            return new Int32Value(this.ToInt322());
+            return new Int32Value(this.ToInt32());
         }
 
         public override short ToInt16()
@@ -700,7 +700,7 @@ public partial class AccessorHelpers
 
         public override ValueBase AsEnumValue()
         {
-            return new Int32Value(ToInt322());
+            return new Int32Value(ToInt32());
         }
 
         public override ushort ToUInt16()
@@ -732,7 +732,7 @@ public partial class AccessorHelpers
         /// Values above int.MaxValue reinterpret as negative, so 4294967295 gives -1, and
         /// AsEnumValue inherits this.
         /// </summary>
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return (int)this.uint32Value;
         }
@@ -761,7 +761,7 @@ public partial class AccessorHelpers
         /// Reinterprets as signed, so values above long.MaxValue become negative. The narrower
         /// reads keep only the low bits, so 4294967296 gives 0 from ToUInt32.
         /// </summary>
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return (long)this.uint64Value;
         }
@@ -771,7 +771,7 @@ public partial class AccessorHelpers
             return uint64Value;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return (int)this.uint64Value;
         }
@@ -802,7 +802,7 @@ public partial class AccessorHelpers
         /// </summary>
         public override ValueBase AsEnumValue()
         {
-            return new Int64Value(ToInt642());
+            return new Int64Value(ToInt64());
         }
 
         public override ushort ToUInt16()
@@ -898,7 +898,7 @@ public partial class AccessorHelpers
     private sealed partial class PointerAccessor : ValueBase
     {
         /// <summary>
-        /// Holds the pointer as a process-sized integer holder built by SetValue, and ToInt322 and
+        /// Holds the pointer as a process-sized integer holder built by SetValue, and ToInt32 and
         /// ToUInt32 read from it.
         /// </summary>
         private StackValue innerValue;
@@ -912,7 +912,7 @@ public partial class AccessorHelpers
         /// Null is address zero, as in FromPointer. Pointer.Unbox requires a boxed Pointer, so any
         /// other object stored here raises ArgumentException.
         /// </summary>
-        public override unsafe void* ToPointer2()
+        public override unsafe void* ToPointer()
         {
             return this.boxedValue == null ? null : Pointer.Unbox(this.boxedValue);
         }
@@ -922,9 +922,9 @@ public partial class AccessorHelpers
             return this.boxedValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return this.innerValue.ToInt322();
+            return this.innerValue.ToInt32();
         }
 
         /// <summary>
@@ -968,7 +968,7 @@ public partial class AccessorHelpers
         }
 
         /// <summary>
-        /// Both fields are set together so that GetValue, ToPointer2 and the integer reads all see
+        /// Both fields are set together so that GetValue, ToPointer and the integer reads all see
         /// the same pointer, and the integer reads rely on the holder built here.
         /// </summary>
         public override void SetValue(object value)

@@ -22,9 +22,9 @@ public partial class AccessorHelpers
         /// the interpreter performs afterwards cannot be moved ahead of this load. The 64-bit and
         /// UInt16 reads below follow the same order.
         /// </summary>
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            int result = inner.ToInt322();
+            int result = inner.ToInt32();
             Thread.MemoryBarrier();
             return result;
         }
@@ -38,9 +38,9 @@ public partial class AccessorHelpers
             throw new InvalidOperationException();
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            long result = inner.ToInt642();
+            long result = inner.ToInt64();
             Thread.MemoryBarrier();
             return result;
         }
@@ -323,7 +323,7 @@ public partial class AccessorHelpers
             return this.inner.GetTypeCode();
         }
 
-        public override unsafe void* ToPointer2()
+        public override unsafe void* ToPointer()
         {
             return this.address.ToPointer();
         }
@@ -333,14 +333,14 @@ public partial class AccessorHelpers
             return typeof(IntPtr);
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            return this.inner.ToInt642();
+            return this.inner.ToInt64();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return this.inner.ToInt322();
+            return this.inner.ToInt32();
         }
 
         /// <summary>
@@ -437,9 +437,9 @@ public partial class AccessorHelpers
         private StackValue inner;
         private UIntPtr address;
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            return this.inner.ToInt642();
+            return this.inner.ToInt64();
         }
 
         public override byte ToByte()
@@ -465,7 +465,7 @@ public partial class AccessorHelpers
             return this.inner.ToSByte();
         }
 
-        public override unsafe void* ToPointer2()
+        public override unsafe void* ToPointer()
         {
             return this.address.ToPointer();
         }
@@ -533,9 +533,9 @@ public partial class AccessorHelpers
             return this.inner.ToInt16();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return this.inner.ToInt322();
+            return this.inner.ToInt32();
         }
 
         public override Type GetValueType()
@@ -604,9 +604,9 @@ public partial class AccessorHelpers
             return this.inner.ToDouble();
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            return this.inner.ToInt642();
+            return this.inner.ToInt64();
         }
 
         public override float ToSingle()
@@ -623,11 +623,11 @@ public partial class AccessorHelpers
             long value;
             if (IntPtr.Size == 4)
             {
-                value = ToInt322();
+                value = ToInt32();
             }
             else
             {
-                value = ToInt642();
+                value = ToInt64();
             }
             return new IntPtr(value);
         }
@@ -673,9 +673,9 @@ public partial class AccessorHelpers
             return this.enumValue.GetType();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return this.inner.ToInt322();
+            return this.inner.ToInt32();
         }
 
         public override ushort ToUInt16()
@@ -757,12 +757,12 @@ public partial class AccessorHelpers
         /// Each conversion reads straight from the address when it is called, with nothing cached,
         /// so repeated calls can see different values if the memory changes.
         /// </summary>
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return Marshal.ReadInt32(this.address);
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return Marshal.ReadInt64(this.address);
         }

@@ -67,10 +67,10 @@ public partial class AccessorHelpers
 		public virtual StackValue ToUnsigned()
 		{ return this; }
 
-		public virtual long ToInt642()
+		public virtual long ToInt64()
 		{ return Convert.ToInt64(GetValue()); }
 
-		public virtual int ToInt322()
+		public virtual int ToInt32()
 		{ return Convert.ToInt32(GetValue()); }
 
 		public virtual short ToInt16()
@@ -107,12 +107,12 @@ public partial class AccessorHelpers
 		{ return Convert.ToDouble(GetValue()); }
 
 		public virtual IntPtr ToNativeInt()
-		{ return new IntPtr(ToInt642()); }
+		{ return new IntPtr(ToInt64()); }
 
 		public virtual UIntPtr ToNativeUInt()
 		{ return new UIntPtr(ToUInt64()); }
 
-		public virtual unsafe void* ToPointer2()
+		public virtual unsafe void* ToPointer()
 		{ throw new InvalidOperationException(); }
 	}
 
@@ -142,9 +142,9 @@ public partial class AccessorHelpers
 			// zero-filling shift; otherwise the sign bit is copied in.
 			if ((shift.GetTag() & 16) != 0)
 			{
-				return new Int32Value((int)(value.ToUInt32() >> (shift.ToInt322() & 31)));
+				return new Int32Value((int)(value.ToUInt32() >> (shift.ToInt32() & 31)));
 			}
-			return new Int32Value(value.ToInt322() >> (shift.ToInt322() & 31));
+			return new Int32Value(value.ToInt32() >> (shift.ToInt32() & 31));
 		}
 
 		public override uint ToUInt32()
@@ -161,7 +161,7 @@ public partial class AccessorHelpers
 		{
 			// A left shift is the same for signed and unsigned values, so the tag is not
 			// consulted.
-			return new Int32Value(value.ToInt322() << (shift.ToInt322() & 31));
+			return new Int32Value(value.ToInt32() << (shift.ToInt32() & 31));
 		}
 
 		public override byte ToByte()
@@ -191,10 +191,10 @@ public partial class AccessorHelpers
 			{
 				return new Int32Value((int)(left.ToUInt32() % right.ToUInt32()));
 			}
-			return new Int32Value(left.ToInt322() % right.ToInt322());
+			return new Int32Value(left.ToInt32() % right.ToInt32());
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return this.value;
 		}
@@ -215,12 +215,12 @@ public partial class AccessorHelpers
 			{
 				return new Int32Value((int)(left.ToUInt32() / right.ToUInt32()));
 			}
-			return new Int32Value(left.ToInt322() / right.ToInt322());
+			return new Int32Value(left.ToInt32() / right.ToInt32());
 		}
 
 		public static StackValue FromValue(StackValue value)
 		{
-			return new Int32Value(value.ToInt322());
+			return new Int32Value(value.ToInt32());
 		}
 
 		public static StackValue Multiply(StackValue left, StackValue right)
@@ -239,7 +239,7 @@ public partial class AccessorHelpers
 			}
 			// The signed path uses the same widening: 65536 * 65536 exceeds int.MaxValue, so the
 			// stored result is 0 and tag 2 is set.
-			long signedProduct = (long)left.ToInt322() * right.ToInt322();
+			long signedProduct = (long)left.ToInt32() * right.ToInt32();
 			Int32Value signedResult = new Int32Value((int)signedProduct);
 			if (signedProduct != (int)signedProduct)
 			{
@@ -274,8 +274,8 @@ public partial class AccessorHelpers
 			}
 			else
 			{
-				int leftValue = left.ToInt322();
-				int rightValue = right.ToInt322();
+				int leftValue = left.ToInt32();
+				int rightValue = right.ToInt32();
 				if (leftValue == rightValue)
 				{
 					flags |= 4;
@@ -305,7 +305,7 @@ public partial class AccessorHelpers
 
 		public override ulong ToUInt64()
 		{
-			// Zero-extends, so -1 becomes 0xFFFFFFFF, whereas ToInt642 sign-extends it to -1.
+			// Zero-extends, so -1 becomes 0xFFFFFFFF, whereas ToInt64 sign-extends it to -1.
 			return (ulong)(uint)this.value;
 		}
 
@@ -330,7 +330,7 @@ public partial class AccessorHelpers
 			return this.value;
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return (long)this.value;
 		}

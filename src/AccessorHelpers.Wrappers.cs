@@ -59,8 +59,8 @@ public partial class AccessorHelpers
                 }
                 else
                 {
-                    int first = left.ToInt322();
-                    int second = right.ToInt322();
+                    int first = left.ToInt32();
+                    int second = right.ToInt32();
                     sum = checkOverflow ? checked(first + second) : first + second;
                 }
                 address = new IntPtr(sum);
@@ -79,8 +79,8 @@ public partial class AccessorHelpers
                 }
                 else
                 {
-                    long first = left.ToInt642();
-                    long second = right.ToInt642();
+                    long first = left.ToInt64();
+                    long second = right.ToInt64();
                     sum = checkOverflow ? checked(first + second) : first + second;
                 }
                 address = new IntPtr(sum);
@@ -111,8 +111,8 @@ public partial class AccessorHelpers
                 }
                 else
                 {
-                    int first = left.ToInt322();
-                    int second = right.ToInt322();
+                    int first = left.ToInt32();
+                    int second = right.ToInt32();
                     difference = checkOverflow ? checked(first - second) : first - second;
                 }
                 address = new IntPtr(difference);
@@ -128,8 +128,8 @@ public partial class AccessorHelpers
                 }
                 else
                 {
-                    long first = left.ToInt642();
-                    long second = right.ToInt642();
+                    long first = left.ToInt64();
+                    long second = right.ToInt64();
                     difference = checkOverflow ? checked(first - second) : first - second;
                 }
                 address = new IntPtr(difference);
@@ -157,8 +157,8 @@ public partial class AccessorHelpers
                 }
                 else
                 {
-                    int first = left.ToInt322();
-                    int second = right.ToInt322();
+                    int first = left.ToInt32();
+                    int second = right.ToInt32();
                     result = first == second ? CompareEqual : (first < second ? CompareLess : CompareGreater);
                 }
             }
@@ -172,8 +172,8 @@ public partial class AccessorHelpers
                 }
                 else
                 {
-                    long first = left.ToInt642();
-                    long second = right.ToInt642();
+                    long first = left.ToInt64();
+                    long second = right.ToInt64();
                     result = first == second ? CompareEqual : (first < second ? CompareLess : CompareGreater);
                 }
             }
@@ -184,9 +184,9 @@ public partial class AccessorHelpers
         /// This and the conversions below read innerValue, not boxedValue, so they return whatever
         /// FromPointer produced.
         /// </summary>
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            return innerValue.ToInt642();
+            return innerValue.ToInt64();
         }
 
         /// <summary>

@@ -30,8 +30,8 @@ public partial class AccessorHelpers
 				return new Int64Value((long)(leftValue % rightValue));
 			}
 
-			long signedLeft = left.ToInt642();
-			long signedRight = right.ToInt642();
+			long signedLeft = left.ToInt64();
+			long signedRight = right.ToInt64();
 			return new Int64Value(signedLeft % signedRight);
 		}
 
@@ -41,15 +41,15 @@ public partial class AccessorHelpers
 		public override System.Type GetValueType()
 		{ return typeof(long); }
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{ return longValue; }
 
 		public static StackValue ShiftLeft(StackValue left, StackValue right)
 		{
-			long value = left.ToInt642();
+			long value = left.ToInt64();
 			// Only the low six bits of the count are kept, so a count of 65 acts as 1: 3 shifted
 			// by 65 gives 6.
-			int shift = right.ToInt322() & 63;
+			int shift = right.ToInt32() & 63;
 			return new Int64Value(value << shift);
 		}
 
@@ -59,7 +59,7 @@ public partial class AccessorHelpers
 		public override double ToDouble()
 		{ return longValue; }
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{ return (int)longValue; }
 
 		/// <summary>
@@ -95,8 +95,8 @@ public partial class AccessorHelpers
 			}
 			else
 			{
-				long signedLeft = left.ToInt642();
-				long signedRight = right.ToInt642();
+				long signedLeft = left.ToInt64();
+				long signedRight = right.ToInt64();
 				if (!checkOverflow)
 				{
 					result = signedLeft - signedRight;
@@ -140,7 +140,7 @@ public partial class AccessorHelpers
 
 		public static StackValue BitwiseNot(StackValue value)
 		{
-			long operand = value.ToInt642();
+			long operand = value.ToInt64();
 			return new Int64Value(~operand);
 		}
 
@@ -188,7 +188,7 @@ public partial class AccessorHelpers
 			throw new ArgumentException();
 		}
 
-		public override unsafe void* ToPointer2()
+		public override unsafe void* ToPointer()
 		{
 			// This goes through ToNativeInt, so in a 32-bit process the high 32 bits are dropped
 			// before the pointer is formed.
@@ -263,10 +263,10 @@ public partial class AccessorHelpers
 			return new UIntPtr(ret);
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{ return (long)floatValue; }
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{ return (int)floatValue; }
 
 		public override object GetValue()
@@ -496,7 +496,7 @@ public partial class AccessorHelpers
 		/// <summary>
 		/// The cast truncates toward zero, so -2.7 becomes -2.
 		/// </summary>
-		public override long ToInt642()
+		public override long ToInt64()
 		{ return (long)doubleValue; }
 	}
 }

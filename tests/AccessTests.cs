@@ -16,10 +16,10 @@ public partial class AccessorHelpers
         public void OffsetAndSubtractReboxWithThePointerType()
         {
             StackValue moved = PointerAccessor.OffsetPointer(new Int64Value(0x20), IntPointer(0x1000), false, false);
-            Assert.Equal(0x1020L, moved.ToInt642());
+            Assert.Equal(0x1020L, moved.ToInt64());
             Assert.Equal(typeof(int*), moved.GetValueType());
             Assert.IsType<Pointer>(moved.GetValue());
-            Assert.Equal(0xFE0L, PointerAccessor.SubtractPointers(IntPointer(0x1000), new Int64Value(0x20), false, false).ToInt642());
+            Assert.Equal(0xFE0L, PointerAccessor.SubtractPointers(IntPointer(0x1000), new Int64Value(0x20), false, false).ToInt64());
         }
 
         [Fact]
@@ -27,7 +27,7 @@ public partial class AccessorHelpers
         {
             Assert.Throws<OverflowException>(() => PointerAccessor.OffsetPointer(IntPointer(0x1000), new UInt64Value(ulong.MaxValue), true, true));
             Assert.Throws<OverflowException>(() => PointerAccessor.SubtractPointers(IntPointer(0x10), new Int64Value(0x20), true, true));
-            Assert.Equal(-16L, PointerAccessor.SubtractPointers(IntPointer(0x10), new Int64Value(0x20), false, true).ToInt642());
+            Assert.Equal(-16L, PointerAccessor.SubtractPointers(IntPointer(0x10), new Int64Value(0x20), false, true).ToInt64());
         }
 
         [Fact]
@@ -51,8 +51,8 @@ public partial class AccessorHelpers
             Assert.True(IntPointer(0).ToBoolean());
             StackValue pointer = IntPointer(0x1000);
             pointer.SetValue(null);
-            Assert.True(pointer.ToPointer2() == null);
-            Assert.Equal(0L, pointer.ToInt642());
+            Assert.True(pointer.ToPointer() == null);
+            Assert.Equal(0L, pointer.ToInt64());
         }
     }
 
@@ -156,12 +156,12 @@ public partial class AccessorHelpers
         public void ReadsThroughTheUnderlyingInteger()
         {
             StackValue value = new EnumValue(Wide.Max);
-            Assert.Equal(-1, value.ToInt322());
+            Assert.Equal(-1, value.ToInt32());
             Assert.Equal(uint.MaxValue, value.ToUInt32());
             Assert.Equal(typeof(Wide), value.GetValueType());
             Assert.Equal(TypeCode.Int32, value.GetTypeCode());
             value.SetValue(Long.Small);
-            Assert.Equal(5L, value.ToInt642());
+            Assert.Equal(5L, value.ToInt64());
             Assert.Throws<ArgumentException>(() => value.SetValue(null));
             Assert.Throws<InvalidCastException>(() => value.SetValue(5));
         }
@@ -185,11 +185,11 @@ public partial class AccessorHelpers
             {
                 StackValue number = new MemoryValue(memory, typeof(int));
                 Marshal.WriteInt32(memory, -1);
-                Assert.Equal(-1, number.ToInt322());
+                Assert.Equal(-1, number.ToInt32());
                 Assert.Equal(-1, number.GetValue());
                 Assert.Equal(4294967295u, number.ToUInt32());
                 Marshal.WriteInt64(memory, 0x100000002);
-                Assert.Equal(0x100000002L, number.ToInt642());
+                Assert.Equal(0x100000002L, number.ToInt64());
                 Marshal.WriteInt16(memory, 'A');
                 Assert.Equal((short)'A', number.ToInt16());
                 Assert.Equal('A', number.ToChar());
@@ -212,7 +212,7 @@ public partial class AccessorHelpers
         {
             StackValue inner = new Int64Value(5);
             StackValue fenced = new BarrierValue(inner);
-            Assert.Equal(5L, fenced.ToInt642());
+            Assert.Equal(5L, fenced.ToInt64());
             fenced.SetValue(7);
             Assert.Equal(7L, inner.GetValue());
             Assert.Equal(7.0, fenced.ToDouble());

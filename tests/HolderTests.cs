@@ -13,11 +13,11 @@ public partial class AccessorHelpers
             Assert.Equal(4294967295u, new Int16Value(-1).ToUInt32());
             Assert.Equal((short)-1, new UInt16Value(65535).ToInt16());
             Assert.Equal((sbyte)-56, new UInt16Value(200).ToSByte());
-            Assert.Equal(1, new BooleanValue(true).ToInt322());
+            Assert.Equal(1, new BooleanValue(true).ToInt32());
             Assert.Equal((sbyte)-1, new CharValue('\u00FF').ToSByte());
             Assert.Equal((sbyte)-1, new ByteValue(255).ToSByte());
             Assert.Equal((ushort)65535, new SByteValue(-1).ToUInt16());
-            Assert.Equal(-1, new UInt32Value(uint.MaxValue).ToInt322());
+            Assert.Equal(-1, new UInt32Value(uint.MaxValue).ToInt32());
             Assert.Equal(0u, new UInt64Value(4294967296).ToUInt32());
             Assert.Equal(1.8446744073709552E19, new UInt64Value(ulong.MaxValue).ToDouble());
         }
@@ -91,21 +91,21 @@ public partial class AccessorHelpers
         public void NativePointerReadsTheAddressAsANumber()
         {
             StackValue pointer = new NativePointerValue(new IntPtr(0x1000));
-            Assert.Equal(4096L, pointer.ToInt642());
+            Assert.Equal(4096L, pointer.ToInt64());
             Assert.Equal(4096.0, pointer.ToDouble());
             Assert.Equal(TypeCode.Int64, pointer.GetTypeCode());
             Assert.True(pointer.ToBoolean());
             Assert.Throws<InvalidCastException>(() => pointer.SetValue(5));
             pointer.SetValue(IntPtr.Zero);
             Assert.False(pointer.ToBoolean());
-            Assert.Equal(0, pointer.ToInt322());
+            Assert.Equal(0, pointer.ToInt32());
         }
 
         [Fact]
         public void UnsignedPointerReinterpretsTheTopBit()
         {
             StackValue pointer = new UnsignedPointerValue(UIntPtr.MaxValue);
-            Assert.Equal(-1L, pointer.ToInt642());
+            Assert.Equal(-1L, pointer.ToInt64());
             Assert.Equal(UIntPtr.MaxValue, pointer.ToNativeUInt());
             Assert.Throws<InvalidCastException>(() => pointer.SetValue(IntPtr.Zero));
             pointer.SetValue(UIntPtr.Zero);
