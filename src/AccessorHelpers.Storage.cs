@@ -371,9 +371,9 @@ public partial class AccessorHelpers
             return new NativePointerValue(this.address);
         }
 
-        public override object ConvertTo(Type type, bool flag)
+        public override object ConvertTo(Type type, bool isUnsigned)
         {
-            return this.inner.ConvertTo(type, flag);
+            return this.inner.ConvertTo(type, isUnsigned);
         }
 
         public override short ToInt16()
@@ -489,9 +489,9 @@ public partial class AccessorHelpers
             return this.inner.ToUInt16();
         }
 
-        public override object ConvertTo(Type type, bool flag)
+        public override object ConvertTo(Type type, bool isUnsigned)
         {
-            return this.inner.ConvertTo(type, flag);
+            return this.inner.ConvertTo(type, isUnsigned);
         }
 
         public override TypeCode GetTypeCode()
@@ -736,9 +736,9 @@ public partial class AccessorHelpers
             return this.inner.ToSByte();
         }
 
-        public override object ConvertTo(Type type, bool flag)
+        public override object ConvertTo(Type type, bool isUnsigned)
         {
-            return this.inner.ConvertTo(type, flag);
+            return this.inner.ConvertTo(type, isUnsigned);
         }
 
         public EnumValue(Enum value)

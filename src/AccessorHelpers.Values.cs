@@ -253,9 +253,9 @@ public partial class AccessorHelpers
 			return (float)this.value;
 		}
 
-		public static StackValue BitwiseOr(StackValue left, StackValue right)
+		public static StackValue Compare(StackValue left, StackValue right)
 		{
-			// Produces comparison flags rather than bits: 4 means equal, 1 means left is smaller,
+			// Produces comparison flags: 4 means equal, 1 means left is smaller,
 			// 0 means left is larger. Signed -1 against 1 gives 1, while the unsigned view
 			// 0xFFFFFFFF against 1 gives 0.
 			int flags = 0;

@@ -232,9 +232,9 @@ public partial class AccessorHelpers
             return innerValue.ToUInt16();
         }
 
-        public override object ConvertTo(Type targetType, bool checkOverflow)
+        public override object ConvertTo(Type targetType, bool isUnsigned)
         {
-            return innerValue.ConvertTo(targetType, checkOverflow);
+            return innerValue.ConvertTo(targetType, isUnsigned);
         }
 
         public override double ToDouble()

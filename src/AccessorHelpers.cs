@@ -484,7 +484,7 @@ public partial class AccessorHelpers
 		/// As in the other binary operators, isUnsigned sends each operand through ToUnsigned
 		/// first. A negative Int64Value therefore adds as a large positive double.
 		/// </summary>
-		public static StackValue AddAlternate(StackValue left, StackValue right, bool checkOverflow, bool isUnsigned)
+		public static StackValue Add(StackValue left, StackValue right, bool checkOverflow, bool isUnsigned)
 		{
 			StackValue leftOperand = isUnsigned ? left.ToUnsigned() : left;
 			double leftValue = leftOperand.ToDouble();

@@ -98,11 +98,11 @@ public partial class AccessorHelpers
         }
 
         [Fact]
-        public void BitwiseOrGivesCompareFlags()
+        public void CompareGivesFlags()
         {
-            Assert.Equal(1, Int32Value.BitwiseOr(new Int32Value(-1), new Int32Value(1)).GetValue());
-            Assert.Equal(0, Int32Value.BitwiseOr(new Int32Value(-1), Unsigned(1)).GetValue());
-            Assert.Equal(4, Int32Value.BitwiseOr(new Int32Value(7), Unsigned(7)).GetValue());
+            Assert.Equal(1, Int32Value.Compare(new Int32Value(-1), new Int32Value(1)).GetValue());
+            Assert.Equal(0, Int32Value.Compare(new Int32Value(-1), Unsigned(1)).GetValue());
+            Assert.Equal(4, Int32Value.Compare(new Int32Value(7), Unsigned(7)).GetValue());
         }
 
         [Fact]
@@ -155,7 +155,7 @@ public partial class AccessorHelpers
         {
             StackValue one = new Int64Value(1);
             StackValue half = new DoubleValue(0.5);
-            Assert.Equal(1.5, DoubleValue.AddAlternate(one, half, false, false).GetValue());
+            Assert.Equal(1.5, DoubleValue.Add(one, half, false, false).GetValue());
             Assert.Equal(0.5, DoubleValue.Subtract(one, half, false, false).GetValue());
             Assert.Equal(0.5, DoubleValue.Multiply(one, half, false, false).GetValue());
             Assert.Equal(2.0, DoubleValue.Divide(one, half, false).GetValue());
@@ -166,7 +166,7 @@ public partial class AccessorHelpers
         public void UnsignedOperandsEnterThroughTheirUnsignedForm()
         {
             Assert.Equal(18446744073709551615d, DoubleValue.Multiply(new Int64Value(-1), new DoubleValue(1), false, true).GetValue());
-            Assert.Equal(18446744073709551615d, DoubleValue.AddAlternate(new Int64Value(-1), new DoubleValue(0), false, true).GetValue());
+            Assert.Equal(18446744073709551615d, DoubleValue.Add(new Int64Value(-1), new DoubleValue(0), false, true).GetValue());
             Assert.Equal(32, DoubleValue.CompareTo(new EnumValue(LongEnum.MinusOne), new DoubleValue(0), true).GetValue());
             Assert.Equal(64, DoubleValue.CompareTo(new EnumValue(LongEnum.MinusOne), new DoubleValue(0), false).GetValue());
         }
