@@ -197,7 +197,7 @@ public partial class AccessorHelpers
         /// </summary>
         public override char ToChar()
         {
-            return (char)((ushort)this.doubleValue);
+            return (char)(ushort)this.doubleValue;
         }
 
         public override Type GetValueType()

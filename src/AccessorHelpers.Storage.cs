@@ -272,8 +272,7 @@ public partial class AccessorHelpers
         /// </summary>
         public override IntPtr ToNativeInt()
         {
-            RuntimeMethodHandle handle = this.method.MethodHandle;
-            return handle.GetFunctionPointer();
+            return this.method.MethodHandle.GetFunctionPointer();
         }
 
         public override bool ToBoolean()

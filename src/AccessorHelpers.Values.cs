@@ -181,7 +181,7 @@ public partial class AccessorHelpers
 
 		public override double ToDouble()
 		{
-			return (double)this.value;
+			return this.value;
 		}
 
 		public static StackValue Remainder(StackValue left, StackValue right)
@@ -250,7 +250,7 @@ public partial class AccessorHelpers
 
 		public override float ToSingle()
 		{
-			return (float)this.value;
+			return this.value;
 		}
 
 		public static StackValue Compare(StackValue left, StackValue right)
@@ -306,7 +306,7 @@ public partial class AccessorHelpers
 		public override ulong ToUInt64()
 		{
 			// Zero-extends, so -1 becomes 0xFFFFFFFF, whereas ToInt64 sign-extends it to -1.
-			return (ulong)(uint)this.value;
+			return (uint)this.value;
 		}
 
 		/// <summary>
@@ -332,7 +332,7 @@ public partial class AccessorHelpers
 
 		public override long ToInt64()
 		{
-			return (long)this.value;
+			return this.value;
 		}
 
 		public override StackValue Unwrap()

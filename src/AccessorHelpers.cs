@@ -192,8 +192,7 @@ public partial class AccessorHelpers
 		{
 			// This goes through ToNativeInt, so in a 32-bit process the high 32 bits are dropped
 			// before the pointer is formed.
-			nint pointer = ToNativeInt();
-			return ((IntPtr)pointer).ToPointer();
+			return ToNativeInt().ToPointer();
 		}
 
 		public override TypeCode GetTypeCode()
@@ -466,10 +465,8 @@ public partial class AccessorHelpers
 
 		public override uint ToUInt32()
 		{
-			double dbl = doubleValue;
-
 			// The cast truncates toward zero, so 3.9 gives 3.
-			return (uint)dbl;
+			return (uint)doubleValue;
 		}
 
 		public static StackValue Negate(StackValue value)
