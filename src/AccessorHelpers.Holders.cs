@@ -160,15 +160,15 @@ public partial class AccessorHelpers
             int result;
             if (leftValue == rightValue)
             {
-                result = 4;
+                result = CompareEqual;
             }
             else if (leftValue > rightValue)
             {
-                result = 32;
+                result = CompareGreater;
             }
             else
             {
-                result = 64;
+                result = CompareLess;
             }
             return new Int32Value(result);
         }
@@ -862,15 +862,15 @@ public partial class AccessorHelpers
             int result;
             if (leftObject == rightObject)
             {
-                result = 4;
+                result = CompareEqual;
             }
             else if (rightObject != null)
             {
-                result = 64;
+                result = CompareLess;
             }
             else
             {
-                result = 32;
+                result = CompareGreater;
             }
             return new Int32Value(result);
         }

@@ -13,6 +13,13 @@ public partial class AccessorHelpers
 {
 	private abstract class StackValue
 	{
+		/// <summary>
+		/// The codes the Single, Double, Object and pointer compare helpers return.
+		/// </summary>
+		protected const int CompareEqual = 4;
+		protected const int CompareGreater = 32;
+		protected const int CompareLess = 64;
+
 		private int tag;
 
 		public int GetTag()

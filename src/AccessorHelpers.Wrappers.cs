@@ -16,13 +16,6 @@ public partial class AccessorHelpers
     private sealed partial class PointerAccessor : ValueBase
     {
         /// <summary>
-        /// These three codes are the only results CompareValues returns: equal, greater, less.
-        /// </summary>
-        private const int CompareEqual = 4;
-        private const int CompareGreater = 32;
-        private const int CompareLess = 64;
-
-        /// <summary>
         /// boxedValue serves ToBoolean and Unwrap, valueType is what GetValueType reports, and
         /// innerValue receives the numeric conversions.
         /// </summary>

@@ -331,15 +331,15 @@ public partial class AccessorHelpers
 			// and the greater-than test.
 			if (leftValue == rightValue)
 			{
-				result = 4;
+				result = CompareEqual;
 			}
 			else if (!(leftValue > rightValue))
 			{
-				result = 64;
+				result = CompareLess;
 			}
 			else
 			{
-				result = 32;
+				result = CompareGreater;
 			}
 			return new Int32Value(result);
 		}
